@@ -1,4 +1,3 @@
-using System.DBTypes;
 using System.Text;
 
 namespace System.Data.OscarClient
@@ -14,19 +13,19 @@ namespace System.Data.OscarClient
 			LargeObjectManager largeObjectManager = new LargeObjectManager(connection, OscarLobType.CLOB_FUNC);
 			// Each helper builds a new manager on every call and asks it for a temporary object
 			// with a lob area and a zero argument.
-			return largeObjectManager.CreateTempLob(has_lobarea: true, 0);
+			return largeObjectManager.CreateTempLob(cache: true, 0);
 		}
 
 		public static OscarLob CreateTempBlob(this OscarConnection connection)
 		{
 			LargeObjectManager largeObjectManager = new LargeObjectManager(connection, OscarLobType.BLOB_FUNC);
-			return largeObjectManager.CreateTempLob(has_lobarea: true, 0);
+			return largeObjectManager.CreateTempLob(cache: true, 0);
 		}
 
 		public static OscarLob CreateTempBFile(this OscarConnection connection)
 		{
 			LargeObjectManager largeObjectManager = new LargeObjectManager(connection, OscarLobType.BFILE_FUNC);
-			return largeObjectManager.CreateTempLob(has_lobarea: true, 0);
+			return largeObjectManager.CreateTempLob(cache: true, 0);
 		}
 
 		/// <summary>

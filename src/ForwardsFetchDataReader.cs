@@ -1,5 +1,3 @@
-using System.Data.DBC;
-using System.Data.Log;
 using System.IO;
 using System.Runtime.CompilerServices;
 
@@ -111,7 +109,7 @@ namespace System.Data.OscarClient
 			}
 			else if (!ReachedEnd && ReadCalled)
 			{
-				new OscarFetchMorePacket(QueryId, m_FetchSize, isEnd: true).WriteToStream(InnerConnector);
+				new OscarFetchMorePacket(QueryId, m_FetchSize, finished: true).WriteToStream(InnerConnector);
 				InnerConnector.Stream.Flush();
 				OscarLogger.LogDebug("使用新协议关闭一个游标,当前连接:NO.{0}", InnerConnector.Id);
 			}

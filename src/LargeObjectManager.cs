@@ -1,4 +1,3 @@
-using Oscar.Data;
 
 namespace System.Data.OscarClient
 {

@@ -1,5 +1,4 @@
 using System;
-using Oscar.Data;
 using System.Text.RegularExpressions;
 
 namespace System.Data.OscarClient

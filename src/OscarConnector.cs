@@ -86,6 +86,12 @@ namespace System.Data.OscarClient
                     {
                         System.Threading.Thread.Sleep(0);
                         InnerConnector._notificationAutoResetEvent.WaitOne();
+                        // RemoveNotificationThread clears the thread reference to end this loop.
+                        if (InnerConnector._notificationThread != System.Threading.Thread.CurrentThread)
+                        {
+                            InnerConnector._notificationAutoResetEvent.Set();
+                            return;
+                        }
                         // Socket.Poll takes microseconds, so each pass waits at most 100 µs for
                         // data before giving the token back.
                         if (InnerConnector.Socket.Poll(100, SelectMode.SelectRead))
@@ -312,7 +318,7 @@ namespace System.Data.OscarClient
             get { return _notificationThreadStopCount <= 0; }
         }
 
-        public ForwardsOnlyDataReader CurrentDataReader { get; internal set; }
+        public OscarDataReader CurrentDataReader { get; internal set; }
 
         internal bool InResponseProcess { get; set; }
 
@@ -334,7 +340,7 @@ namespace System.Data.OscarClient
             {
                 // While a reader that has not been cleaned up is attached, an open connection
                 // reports Fetching | Open.
-                if (ConnectionState != ConnectionState.Closed && CurrentDataReader != null && !CurrentDataReader.CleanedUp)
+                if (ConnectionState != ConnectionState.Closed && CurrentDataReader != null && !CurrentDataReader.IsClosed)
                 {
                     return ConnectionState.Fetching | ConnectionState.Open;
                 }
@@ -527,7 +533,7 @@ namespace System.Data.OscarClient
                     builder.Append("SET STMT_ROLLBACK = 0;");
                 }
 
-                if (ProtocolVersion >= ProtocolVersion.Version2)
+                if (ProtocolVersion >= ProtocolVersion.PROTOCOL_V2)
                 {
                     builder.Append("SET NET_DATA_BY_STR = FALSE;SET NET_COMPRESS_SIZE = 0;");
                 }
@@ -535,7 +541,7 @@ namespace System.Data.OscarClient
                 // A LobPrefetchSize of 0 sends nothing and a negative value is rejected. A value
                 // of 4096 adds "SET LOB_PREFETCH_SIZE=4096;". This is only sent on protocol
                 // Version4 and above.
-                if (ProtocolVersion >= ProtocolVersion.Version4 && LobPrefetchSize != 0)
+                if (ProtocolVersion >= ProtocolVersion.PROTOCOL_V4 && LobPrefetchSize != 0)
                 {
                     if (LobPrefetchSize < 0)
                         throw new OscarException(string.Format("连接配置选项中参数 LOB_PREFETCH_SIZE={0} 值错误", LobPrefetchSize));
@@ -834,7 +840,7 @@ namespace System.Data.OscarClient
         {
             // Protocols above Version1 get short plan names, so plan 17 is "A17" there and
             // "OC_PN_17" under Version1.
-            return string.Format(ProtocolVersion > ProtocolVersion.Version1 ? "A{0}" : "OC_PN_{0}", GetNextPlanId());
+            return string.Format(ProtocolVersion > ProtocolVersion.PROTOCOL_V1 ? "A{0}" : "OC_PN_{0}", GetNextPlanId());
         }
 
         /// <summary>
@@ -969,8 +975,13 @@ namespace System.Data.OscarClient
         internal void RemoveNotificationThread()
         {
             _notificationAutoResetEvent.WaitOne();
-            _notificationThread.Abort();
+            // Thread.Abort is not supported on .NET Core: the loop sees the cleared reference and
+            // returns, and the token is taken back once it has.
+            Thread thread = _notificationThread;
             _notificationThread = null;
+            _notificationAutoResetEvent.Set();
+            thread.Join();
+            _notificationAutoResetEvent.WaitOne();
             _notificationThreadStopCount = 1;
         }
 
@@ -984,6 +995,7 @@ namespace System.Data.OscarClient
             _notificationAutoResetEvent.Set();
             OscarContextHolder holder = new OscarContextHolder(this, CurrentStateInstance);
             _notificationThread = new Thread(new ThreadStart(holder.ProcessServerMessages));
+            _notificationThread.IsBackground = true;
             _notificationThread.Start();
         }
 

@@ -321,7 +321,7 @@ namespace System.Data.OscarClient
         private static OscarConnector CreateNotOpenedInnerConnector(OscarConnection outerConnection)
         {
             var settings = outerConnection.ConnectionSettings.Clone();
-            return new OscarConnector(settings, outerConnection.Pooled, notOpenWhenCreate: false);
+            return new OscarConnector(settings, outerConnection.Pooled, shared: false);
         }
         private void IncrementPooledConnectorUsingCount(OscarConnection outerConnection)
         {
@@ -646,7 +646,7 @@ namespace System.Data.OscarClient
                             // Built from the connection string key, not from any outer
                             // connection's settings, and always pooled.
                             innerConnector = new OscarConnector(
-                                new OscarConnectionStringBuilder(item.ConnectionString), pooled: true, notOpenWhenCreate: false
+                                new OscarConnectionStringBuilder(item.ConnectionString), pooled: true, shared: false
                             );
                             innerConnector.Open();
                         }

@@ -163,7 +163,7 @@ namespace System.Data.OscarClient
         /// </summary>
         public static bool LogSqlEnabled()
         {
-            return _logLevel >= LogLevel.Sql;
+            return _logLevel >= LogLevel.SQL;
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace System.Data.OscarClient
                     _logEncoding= settings.Encoding;
 
                     // log open state
-                    if (_logLevel > LogLevel.Off)
+                    if (_logLevel > LogLevel.None)
                     {
                         // log directory
                         var val = settings.LogDirectoryPath;

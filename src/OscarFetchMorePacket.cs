@@ -1,5 +1,4 @@
 using System.IO;
-using System.Data.OscarClient.Oscar.Backend;
 using System.Data.OscarClient.Oscar.Protocol;
 
 namespace System.Data.OscarClient

@@ -552,6 +552,7 @@ namespace System.Data.OscarClient
             var length = ((OscarBackendImportStream)BufferStream).DataSize;
             ((OscarBackendImportStream)BufferStream).SetRowPosition(length);
             ClearColumns();
+            Array.Clear(RowData, 0, RowData.Length);
             // The factory is reset only after the columns are cleared, since RowData still points
             // at objects the factory hands out.
             ImportFactory.reset();
@@ -1088,6 +1089,27 @@ namespace System.Data.OscarClient
         /// <param name="rowSep"></param>
         public void ExportData(string path, string columnSep, string rowSep)
         {
+            // Same file and query as ExportCSVData, but every value is written as its text with no
+            // escaping, so a value holding a separator is not marked.
+            string sql = $"SELECT * FROM {FullTableName}";
+            using (FileStream fileStream = new FileStream(path + FullTableName + ".txt", FileMode.Append, FileAccess.Write))
+            using (StreamWriter stream = new StreamWriter(fileStream))
+            using (var cmd = new OscarCommand(sql, InnerConnection))
+            using (var reader = cmd.ExecuteReader())
+            {
+                int FieldCount = reader.FieldCount;
+                while (reader.Read())
+                {
+                    for (int i = 0; i < FieldCount; i++)
+                    {
+                        stream.Write(reader.GetValue(i).ToString());
+                        if (i != FieldCount - 1)
+                            stream.Write(columnSep);
+                    }
+                    stream.Write(rowSep);
+                    RowCounts = RowCounts + 1;
+                }
+            }
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.OscarClient.Oscar;
 using System.IO;
-using System.Data.OscarServerClient;
 
 namespace System.Data.OscarClient
 {

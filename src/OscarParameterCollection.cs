@@ -154,8 +154,7 @@ namespace System.Data.OscarClient
 			if(value.OscarDbType == OscarDbType.Integer || value.OscarDbType == OscarDbType.Integer || value.OscarDbType == OscarDbType.BigInt)
 			{
 				this.m_bindTypes.Add((int)OscarType.Integer);
-				// The cast needs a boxed int. A boxed long throws InvalidCastException.
-				this.m_binds.Add(TypeConverterV2.ConvertLongtoBytes((int)value.Value));
+				this.m_binds.Add(TypeConverterV2.ConvertLongtoBytes(Convert.ToInt64(value.Value)));
 			}else if(value.OscarDbType == OscarDbType.Decimal || value.OscarDbType == OscarDbType.Double || value.OscarDbType == OscarDbType.HPFloat || value.OscarDbType == OscarDbType.LPFloat)
 			{
 				this.m_bindTypes.Add((int)OscarType.Integer);
@@ -168,11 +167,8 @@ namespace System.Data.OscarClient
 				{
 					TypeConverterV2 converter = new TypeConverterV2(this.InnerCommand.InnerConnector.Encodings);
 					this.m_bindTypes.Add((int)OscarType.VARCHAR);
-					// For DBNull only the type is recorded and no bytes are added.
-					if(value.Value != DBNull.Value)
-					{
-						this.m_binds.Add(converter.ConvertStringtoBytes((string)value.Value));
-					}
+					// DBNull is recorded as a null entry, like the types below that send no bytes.
+					this.m_binds.Add(value.Value == DBNull.Value ? null : converter.ConvertStringtoBytes((string)value.Value));
 				}else
 				{
 					throw new InvalidOperationException("convert string need an DbCommand and DbConnection opened.");
@@ -194,7 +190,7 @@ namespace System.Data.OscarClient
 			}else if(value.OscarDbType == OscarDbType.TimeStamp)
 			{
 				this.m_bindTypes.Add((int)OscarType.TimeStamp);
-				this.m_binds.Add(TypeConverterV2.convertTimestampToBytes((OscarTimeStamp)value.Value));
+				this.m_binds.Add(TypeConverterV2.convertTimestampToBytes(value.Value is DateTime dateTime ? dateTime : (OscarTimeStamp)value.Value));
 			}
 			else if(value.OscarDbType == OscarDbType.TimestampTZ)
 			{

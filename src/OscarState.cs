@@ -890,7 +890,7 @@ namespace System.Data.OscarClient
 			}
 		}
 
-		private void OpenConnection(OscarConnector innerConnector, int port)
+		protected void OpenConnection(OscarConnector innerConnector, int port)
 		{
 			int connTimeOut = innerConnector.ConnectionTimeout;
 			bool keepliveFlag = innerConnector.Keepalived;

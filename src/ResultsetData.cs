@@ -518,6 +518,17 @@ namespace System.Data.OscarClient
 
         public long GetChars(long fieldoffset, char[] buffer, int bufferoffset, int length)
         {
+            // A CLOB is read at character offsets from its locator.
+            if (DataObject is OscarLob charLob)
+            {
+                if (buffer == null)
+                    return charLob.DataLength - fieldoffset;
+                if (IsCommandBehavior(CommandBehavior.SequentialAccess) && CurrentReadOffset > fieldoffset)
+                    throw new OscarException(SqlStrings.ErrorInvalidOscarLobRead);
+                long charsRead = charLob.ReadChars(fieldoffset, buffer, bufferoffset, length);
+                CurrentReadOffset = fieldoffset + charsRead;
+                return charsRead;
+            }
             if (DataObject is string readStr)
             {
                 if (buffer == null)

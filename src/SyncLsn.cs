@@ -43,8 +43,8 @@ namespace System.Data.OscarClient
                 // next query resends.
                 if (lsn > connection.TransactionLsn)
                 {
-                    OscarQueryLsnPacket packet = new OscarQueryLsnPacket(lsn);
-                    packet.WriteToStream(connection.InnerConnector);
+                    Oscar.OscarQueryLsn packet = new Oscar.OscarQueryLsn(lsn);
+                    packet.WriteToStream(connection.InnerConnector.Stream);
                     connection.TransactionLsn = lsn;
                     return;
                 }
@@ -54,8 +54,8 @@ namespace System.Data.OscarClient
                 long lsn = Interlocked.Read(ref _lsn);
                 if (lsn > connection.TransactionLsn)
                 {
-                    OscarQueryLsnPacket packet = new OscarQueryLsnPacket(lsn);
-                    packet.WriteToStream(connection.InnerConnector);
+                    Oscar.OscarQueryLsn packet = new Oscar.OscarQueryLsn(lsn);
+                    packet.WriteToStream(connection.InnerConnector.Stream);
                     connection.TransactionLsn = lsn;
                     return;
                 }

@@ -421,7 +421,8 @@ namespace System.Data.OscarClient
                 valHigh = -valHigh;
                 if (indexValBegin < bytesVal.Length)
                 {
-                    for (int i = bytesVal.Length - 1; i >= indexValBegin; --i)
+                    // The last byte is the terminator, not a fraction digit.
+                    for (int i = bytesVal.Length - 2; i >= indexValBegin; --i)
                     {
                         result += (101 - bytesVal[i]);
                         result /= 100;
@@ -679,8 +680,8 @@ namespace System.Data.OscarClient
                 slices = (bytesLen - 2) / (STRING_MAXLEN + 1);
                 leftovers = (bytesLen - 2) % (STRING_MAXLEN + 1);
                 // The buffer size is the input minus the marker, one prefix per slice, the last
-                // chunk's prefix and the closing zero.
-                byte[] str = new byte[bytesLen - slices - 3];
+                // chunk's prefix (only when there is a partial chunk) and the closing zero.
+                byte[] str = new byte[bytesLen - slices - (leftovers > 0 ? 3 : 2)];
                 for (int i = 0; i < slices; i++)
                 {
                     // Skips the F0 prefix that comes before each full chunk.
@@ -691,9 +692,9 @@ namespace System.Data.OscarClient
                 }
                 if (leftovers > 0)
                 {
-                    // leftovers counts the partial chunk's prefix byte, so leftovers-1 bytes of
-                    // text are copied.
-                    Array.Copy(srcBytes, srcIndex, str, dstIndex, leftovers - 1);
+                    // leftovers counts the partial chunk's prefix byte, so the leftovers-1 bytes
+                    // of text behind it are copied.
+                    Array.Copy(srcBytes, srcIndex + 1, str, dstIndex, leftovers - 1);
                 }
 
                 return _Encodings.Frontend.GetString(OscarConnector.ConvertEncodingBuffer(_Encodings.Backend, _Encodings.Frontend, str));
