@@ -32,7 +32,7 @@ namespace System.Data.OscarClient
 			_fastpath = new Fastpath(connection, OscarLobType.BFILE_FUNC);
 			_locator = new LobLocator(locator);
 			if (!_locator.Supported)
-				throw new OscarException(SqlStrings.ErrorInvalidLocatorByteLength + " (" + locator + ")");
+				throw new OscarException(SqlStrings.ErrorInvalidLocatorByteLength + " (" + (locator != null && locator.Length > 64 ? locator.Substring(0, 64) + "..." : locator) + ")");
 		}
 
 		#endregion

@@ -65,9 +65,9 @@ namespace System.Data.OscarClient
 		#region DbCommandBuilder support
 
 		/// <summary>
-		/// Gives the parameter the provider type of its column (the schema row's ProviderType),
-		/// so its value is bound in that type even when it is DBNull. The null-test parameters
-		/// get Int32 from the base class afterwards.
+		/// Gives the parameter the DbType of its column's provider type (the schema row's
+		/// ProviderType), so its value is bound in that type even when it is DBNull. The null-test
+		/// parameters get Int32 from the base class afterwards.
 		/// </summary>
 		protected override void ApplyParameterInfo(DbParameter parameter, DataRow row, StatementType statementType, bool whereClause)
 		{
@@ -75,7 +75,7 @@ namespace System.Data.OscarClient
 			OscarBackendTypeInfo typeInfo = row["ProviderType"] is string typeName ? OscarTypesHelper.FindByName(typeName) : null;
 			if (typeInfo != null)
 			{
-				((OscarParameter)parameter).OscarDbType = typeInfo.OscarDbType;
+				parameter.DbType = typeInfo.DbType;
 			}
 		}
 

@@ -77,7 +77,7 @@ namespace System.Data.OscarClient
 		{
 			LobLocator parsed = new LobLocator(locator);
 			if (!parsed.Supported)
-				throw new OscarException(SqlStrings.ErrorInvalidLocatorByteLength + " (" + locator + ")");
+				throw new OscarException(SqlStrings.ErrorInvalidLocatorByteLength + " (" + (locator != null && locator.Length > 64 ? locator.Substring(0, 64) + "..." : locator) + ")");
 			return parsed;
 		}
 

@@ -9,19 +9,22 @@ using var connection = new OscarConnection(connectionString);
 connection.Open();
 Console.WriteLine($"Connected to {connection.ServerVersion}");
 
-using (var create = new OscarCommand("CREATE TABLE IF NOT EXISTS quickstart (id INTEGER PRIMARY KEY, name VARCHAR(20))", connection))
+using (var create = new OscarCommand("DROP TABLE IF EXISTS quickstart;CREATE TABLE quickstart (id INTEGER PRIMARY KEY, name VARCHAR(20))", connection))
 	create.ExecuteNonQuery();
 
 using (var insert = new OscarCommand("INSERT INTO quickstart (id, name) VALUES (:id, :name)", connection))
 {
-	insert.Parameters.Add(new OscarParameter("id", DateTime.Now.Ticks % 100000));
+	insert.Parameters.Add(new OscarParameter("id", 1));
 	insert.Parameters.Add(new OscarParameter("name", "hello"));
-	Console.WriteLine($"Inserted {insert.ExecuteNonQuery()} row(s)");
+	insert.ExecuteNonQuery();
+	insert.Parameters[0].Value = 2;
+	insert.Parameters[1].Value = "world";
+	insert.ExecuteNonQuery();
 }
 
 using (var select = new OscarCommand("SELECT id, name FROM quickstart ORDER BY id", connection))
 using (OscarDataReader reader = select.ExecuteReader())
 {
 	while (reader.Read())
-		Console.WriteLine($"{reader.GetInt64(0)}\t{reader.GetString(1)}");
+		Console.WriteLine($"{reader.GetInt32(0)}\t{reader.GetString(1)}");
 }

@@ -54,6 +54,13 @@ public sealed class OscarStandInServer : IDisposable
     /// <summary>Temporary large objects the open sessions hold (Session.Lob.cs).</summary>
     public int TemporaryLobCount => _sessions.Values.Sum(s => s.TemporaryLobCount);
 
+    private int _prepareCount;
+
+    /// <summary>How many statements clients have prepared (PREPARE requests) so far.</summary>
+    public int PrepareCount => Volatile.Read(ref _prepareCount);
+
+    internal void CountPrepare() => Interlocked.Increment(ref _prepareCount);
+
     /// <summary>Sessions by pid (the pid of BackendKeyData).</summary>
     internal IReadOnlyDictionary<int, Session> Sessions => _sessions;
 

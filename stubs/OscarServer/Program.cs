@@ -17,7 +17,7 @@ for (int i = 0; i < args.Length; i++)
         case "--bfile-dir": options.BFileDirectory = Next(); break;
         case "-h":
         case "--help":
-            Console.WriteLine("usage: OscarServer [--port 2003] [--user NAME] [--password PW] [--version \"Oscar 5.7.0 (stand-in)\"]");
+            Console.WriteLine("usage: OscarServer [--port 2003] [--user NAME] [--password PW] [--version \"Oscar 5.7.0 (stand-in)\"] [--bfile-dir DIR]");
             return 0;
         default:
             Console.Error.WriteLine("unknown argument: " + args[i]);

@@ -271,7 +271,8 @@ internal sealed partial class Session
             }
             var w = NewWriter();
             message(w);
-            try { Send(w.ToArray(), framed: false); }
+            // Framed: the client may be reading a framed fetch reply next (its plain reader skips frame headers).
+            try { Send(w.ToArray(), framed: true); }
             catch (Exception) { Abort(); }
         }
     }

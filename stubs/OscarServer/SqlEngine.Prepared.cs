@@ -38,6 +38,7 @@ internal sealed partial class SqlEngine
     /// A text without PREPARE is kept under the given name as it is.</summary>
     public PreparedPlan Prepare(string planName, string text)
     {
+        _server.CountPrepare();
         var body = SqlText.StripLeadingComments(text).Trim();
         var m = PrepareRe.Match(body);
         string name = planName;

@@ -35,7 +35,12 @@ namespace OscarClient.Tests
 				Assert.Equal(1, insert.ExecuteNonQuery());
 				insert.Parameters[0].Value = 2;
 				Assert.Equal(1, insert.ExecuteNonQuery());
+				insert.Parameters[0].Value = 3;
+				insert.Parameters[1].Value = DBNull.Value;
+				insert.Parameters[2].Value = DBNull.Value;
+				Assert.Equal(1, insert.ExecuteNonQuery());
 			}
+			Assert.Equal(1L, Convert.ToInt64(new OscarCommand("SELECT COUNT(*) FROM p_values WHERE name IS NULL AND price IS NULL AND id = 3", connection).ExecuteScalar()));
 			using var select = new OscarCommand("SELECT name, price, made, ok FROM p_values WHERE id = ?", connection);
 			select.Parameters.Add(new OscarParameter("", 2));
 			using var reader = select.ExecuteReader();
@@ -56,6 +61,7 @@ namespace OscarClient.Tests
 				new OscarCommand("INSERT INTO p_many VALUES (" + i + ")", connection).ExecuteNonQuery();
 			using var select = new OscarCommand("SELECT id FROM p_many WHERE id > :low ORDER BY id", connection);
 			select.Parameters.Add(new OscarParameter("low", 2));
+			int prepared = _fixture.Server.PrepareCount;
 			for (int run = 0; run < 2; run++)
 			{
 				using var reader = select.ExecuteReader();
@@ -64,6 +70,7 @@ namespace OscarClient.Tests
 					Assert.Equal(expected++, reader.GetInt32(0));
 				Assert.Equal(11, expected);
 			}
+			Assert.Equal(prepared + 1, _fixture.Server.PrepareCount);
 		}
 
 		[Fact]
@@ -85,6 +92,7 @@ namespace OscarClient.Tests
 			using var select = new OscarCommand("SELECT :a, :b", connection);
 			select.Parameters.Add(new OscarParameter("a", 1));
 			Assert.Throws<OscarException>(() => select.ExecuteScalar());
+			Assert.Equal(1, Convert.ToInt32(new OscarCommand("SELECT 1", connection).ExecuteScalar()));
 		}
 	}
 }

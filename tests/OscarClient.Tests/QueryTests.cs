@@ -46,10 +46,14 @@ namespace OscarClient.Tests
 		{
 			using var connection = Open();
 			Execute(connection, "CREATE TABLE q_types (i INTEGER, si SMALLINT, bi BIGINT, ti TINYINT, n NUMERIC(10,2), r REAL, d DOUBLE, c CHAR(3), vc VARCHAR(10), t TEXT, b BOOLEAN, dt DATE, tm TIME, ts TIMESTAMP, tstz TIMESTAMPTZ, ttz TIMETZ, iv INTERVAL, ba BYTEA, bt BIT(4), nul INTEGER)");
-			Execute(connection, "INSERT INTO q_types VALUES (42, 7, 9000000000, 5, 12.34, 1.5, 2.25, 'abc', 'hello', 'long text', TRUE, '2024-02-29', '13:45:30', '2024-02-29 13:45:30.123456', '2024-02-29 13:45:30+08:00', '13:45:30+08:00', '3 days 04:05:06', x'0102ff', '1010', NULL)");
-			using var command = new OscarCommand("SELECT * FROM q_types", connection);
+			Assert.Equal(1, Execute(connection, "INSERT INTO q_types (i) VALUES (NULL)"));
+			Assert.Equal(1, Execute(connection, "INSERT INTO q_types VALUES (42, 7, 9000000000, 5, 12.34, 1.5, 2.25, 'abc', 'hello', 'long text', TRUE, '2024-02-29', '13:45:30', '2024-02-29 13:45:30.123456', '2024-02-29 13:45:30+08:00', '13:45:30+08:00', '3 days 04:05:06', x'0102ff', '1010', NULL)"));
+			using var command = new OscarCommand("SELECT * FROM q_types ORDER BY i", connection);
 			using OscarDataReader reader = command.ExecuteReader();
 			Assert.True(reader.HasRows);
+			Assert.True(reader.Read());
+			for (int i = 0; i < reader.FieldCount; i++)
+				Assert.True(reader.IsDBNull(i));
 			Assert.True(reader.Read());
 			Assert.Equal(42, reader.GetInt32(reader.GetOrdinal("I")));
 			Assert.Equal(typeof(int), reader.GetFieldType(0));
@@ -84,25 +88,33 @@ namespace OscarClient.Tests
 		[Fact]
 		public void ManyRowsAreFetchedInBatchesAndEarlyCloseEndsTheFetch()
 		{
-			using var connection = Open("FetchSize=5");
+			using var connection = Open("FetchSize=50");
 			Execute(connection, "CREATE TABLE q_many (id INTEGER)");
-			for (int i = 1; i <= 12; i++)
-				Execute(connection, "INSERT INTO q_many VALUES (" + i + ")");
+			Assert.Equal(120, Execute(connection, "INSERT INTO q_many WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 120) SELECT x FROM c"));
 			using (var command = new OscarCommand("SELECT id FROM q_many ORDER BY id", connection))
 			using (var reader = command.ExecuteReader())
 			{
 				int expected = 1;
 				while (reader.Read())
 					Assert.Equal(expected++, reader.GetInt32(0));
-				Assert.Equal(13, expected);
+				Assert.Equal(121, expected);
 			}
 			using (var command = new OscarCommand("SELECT id FROM q_many ORDER BY id", connection))
 			using (var reader = command.ExecuteReader())
 			{
-				for (int i = 0; i < 7; i++)
+				for (int i = 0; i < 10; i++)
 					Assert.True(reader.Read());
 			}
-			Assert.Equal(12L, Convert.ToInt64(new OscarCommand("SELECT COUNT(*) FROM q_many", connection).ExecuteScalar()));
+			Assert.Equal(120L, Convert.ToInt64(new OscarCommand("SELECT COUNT(*) FROM q_many", connection).ExecuteScalar()));
+		}
+
+		[Fact]
+		public void ClientEncodingGbkRoundTripsChinese()
+		{
+			using var connection = Open("Encoding=GBK");
+			Execute(connection, "CREATE TABLE q_gbk (t VARCHAR(10))");
+			Execute(connection, "INSERT INTO q_gbk VALUES ('中文')");
+			Assert.Equal("中文", new OscarCommand("SELECT t FROM q_gbk", connection).ExecuteScalar());
 		}
 
 		[Fact]
