@@ -229,6 +229,7 @@ namespace System.Data.OscarClient
 			OscarDataReader reader;
 			if (FetchSize > 0 && (IsCursor || (_parser.IsSelectStatement && !_parser.IsMultiStatement)))
 			{
+				InnerConnector.Mediator.CommandTimeout = CommandTimeout;
 				using (InnerConnector.BlockNotificationThread())
 				{
 					var fetchReader = new ForwardsFetchDataReader(this, behavior);
@@ -278,7 +279,10 @@ namespace System.Data.OscarClient
 			{
 				using (connector.BlockNotificationThread())
 				{
-					connector.Mediator.CommandTimeout = CommandTimeout;
+					// The provider's own commands run under the timeout of the command that
+					// started them.
+					if (_connector == null)
+						connector.Mediator.CommandTimeout = CommandTimeout;
 					if (connector.WaitSyncRead && _connection != null)
 						SyncLsn.SetQueryLsn(_connection);
 					var reader = new CachingDataReader(this, behavior, connector.QueryEnumV2(commandText, binds, bindTypes, fetchSize, queryId, arrayBindCount));

@@ -681,6 +681,8 @@ namespace System.Data.OscarClient
 
         internal IEnumerable<IServerResponseObject> QueryEnumV2(string queryCommandText, object[] m_binds, int[] m_binds_type, int fetchsize, byte[] queryID, int arrayBindCount)
         {
+            // A cancel is sent at most once per request.
+            CancelRequestCalled = false;
             return CurrentStateInstance.QueryEnum(this, queryCommandText, m_binds, m_binds_type, fetchsize, queryID, arrayBindCount);
         }
 

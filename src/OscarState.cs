@@ -373,7 +373,7 @@ namespace System.Data.OscarClient
 						}
 					}
 					is_timeout_ex = true;
-					throw new OscarException(SqlStrings.CommandTimeout(timeout));
+					throw new OscarException(SqlStrings.CommandTimeout(innerConnector.Mediator.CommandTimeout));
 				}
 			}
 			// Only fetch-style requests are read through the V2 reader. Startup and every other

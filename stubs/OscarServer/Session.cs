@@ -287,7 +287,12 @@ internal sealed partial class Session
 
     private void SetBusy(bool busy)
     {
-        lock (_busyLock) _busy = busy;
+        lock (_busyLock)
+        {
+            _busy = busy;
+            // Messages posted after the reply's ReadyForQuery was built go out now, not with the next reply.
+            if (!busy && _posted.Count > 0) Post(DrainPosted);
+        }
     }
 
     private void SetRunning(bool running)

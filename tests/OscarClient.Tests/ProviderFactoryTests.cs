@@ -37,16 +37,16 @@ namespace OscarClient.Tests
 
 		private static void CreateTable(DbConnection connection, string name)
 		{
-			using (DbCommand command = Command(connection, "CREATE TABLE " + name + " (ID INTEGER PRIMARY KEY, NAME VARCHAR(20) NOT NULL, NOTE VARCHAR(20))"))
+			using (DbCommand command = Command(connection, "CREATE TABLE " + name + " (ID INTEGER PRIMARY KEY, NAME VARCHAR(20) NOT NULL, QTY INTEGER)"))
 				command.ExecuteNonQuery();
-			using (DbCommand command = Command(connection, "INSERT INTO " + name + " VALUES (1, 'one', NULL), (2, 'two', 'b'), (3, 'three', 'c')"))
+			using (DbCommand command = Command(connection, "INSERT INTO " + name + " VALUES (1, 'one', NULL), (2, 'two', 2), (3, 'three', 3)"))
 				command.ExecuteNonQuery();
 		}
 
 		private static DbDataAdapter Adapter(DbConnection connection, string table, out DataTable filled)
 		{
 			DbDataAdapter adapter = Factory.CreateDataAdapter();
-			adapter.SelectCommand = Command(connection, "SELECT ID, NAME, NOTE FROM " + table);
+			adapter.SelectCommand = Command(connection, "SELECT ID, NAME, QTY FROM " + table);
 			DbCommandBuilder builder = Factory.CreateCommandBuilder();
 			builder.DataAdapter = adapter;
 			filled = new DataTable();
@@ -72,12 +72,12 @@ namespace OscarClient.Tests
 			Row(table, 2).Delete();
 			Assert.Equal(3, adapter.Update(table));
 
-			using DbCommand select = Command(connection, "SELECT ID, NAME, NOTE FROM PF_ITEMS ORDER BY ID");
+			using DbCommand select = Command(connection, "SELECT ID, NAME, QTY FROM PF_ITEMS ORDER BY ID");
 			using DbDataReader reader = select.ExecuteReader();
 			var rows = new System.Collections.Generic.List<string>();
 			while (reader.Read())
-				rows.Add(reader.GetInt32(0) + ":" + reader.GetString(1) + ":" + (reader.IsDBNull(2) ? "null" : reader.GetString(2)));
-			Assert.Equal(new[] { "1:uno:null", "3:three:c", "4:four:null" }, rows);
+				rows.Add(reader.GetInt32(0) + ":" + reader.GetString(1) + ":" + (reader.IsDBNull(2) ? "null" : reader.GetInt32(2).ToString()));
+			Assert.Equal(new[] { "1:uno:null", "3:three:3", "4:four:null" }, rows);
 		}
 
 		[Fact]
@@ -85,11 +85,11 @@ namespace OscarClient.Tests
 		{
 			using DbConnection connection = Open();
 			CreateTable(connection, "PF_SCHEMA");
-			using DbCommand select = Command(connection, "SELECT ID, NAME, NOTE FROM PF_SCHEMA");
+			using DbCommand select = Command(connection, "SELECT ID, NAME, QTY FROM PF_SCHEMA");
 			using DbDataReader reader = select.ExecuteReader();
 			DataTable schema = reader.GetSchemaTable();
 
-			Assert.Equal(new[] { "ID", "NAME", "NOTE" }, schema.Rows.Cast<DataRow>().Select(r => (string)r["BaseColumnName"]));
+			Assert.Equal(new[] { "ID", "NAME", "QTY" }, schema.Rows.Cast<DataRow>().Select(r => (string)r["BaseColumnName"]));
 			Assert.Equal(new[] { true, false, false }, schema.Rows.Cast<DataRow>().Select(r => (bool)r["IsKey"]));
 			Assert.Equal(new[] { false, false, true }, schema.Rows.Cast<DataRow>().Select(r => (bool)r["AllowDBNull"]));
 			Assert.Equal(20, schema.Rows[1]["ColumnSize"]);
@@ -103,8 +103,14 @@ namespace OscarClient.Tests
 			CreateTable(connection, "PF_RACE");
 			DbDataAdapter adapter = Adapter(connection, "PF_RACE", out DataTable table);
 			using (DbConnection other = Open())
-			using (DbCommand delete = Command(other, "DELETE FROM PF_RACE WHERE ID = 2"))
+			using (DbCommand delete = Command(other, "DELETE FROM PF_RACE WHERE ID = :id"))
+			{
+				DbParameter id = Factory.CreateParameter();
+				id.ParameterName = "id";
+				id.Value = 2;
+				delete.Parameters.Add(id);
 				Assert.Equal(1, delete.ExecuteNonQuery());
+			}
 
 			Row(table, 2)["NAME"] = "gone";
 			Assert.Throws<DBConcurrencyException>(() => adapter.Update(table));
