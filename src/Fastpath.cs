@@ -177,6 +177,11 @@ namespace System.Data.OscarClient
 						connector.FireNotification(new OscarNotificationEventArgs(connector, stream, false));
 						break;
 
+					case 163:
+						// A frame header, as OscarState skips it: a message sent while idle comes framed.
+						OscarUtil.ReadBytes(stream, 2);
+						break;
+
 					case 'Z':
 						// As in OscarState: from protocol V3 on, a status byte and the LSN follow.
 						if (connector.ProtocolVersion >= ProtocolVersion.PROTOCOL_V3)

@@ -151,8 +151,6 @@ namespace System.Data.OscarClient
 		/// </summary>
 		internal void SaveParamInfo(OscarParameter value)
 		{
-			// A null of any type goes as that type's code with a null entry.
-			bool isNull = value.Value == null || value.Value is DBNull;
 			// A NULL value of any type goes as a null entry.
 			if(value.Value == null || value.Value == DBNull.Value)
 			{
@@ -163,11 +161,11 @@ namespace System.Data.OscarClient
 			if(value.OscarDbType == OscarDbType.Integer || value.OscarDbType == OscarDbType.Integer || value.OscarDbType == OscarDbType.BigInt)
 			{
 				this.m_bindTypes.Add((int)OscarType.Integer);
-				this.m_binds.Add(isNull ? null : TypeConverterV2.ConvertLongtoBytes(Convert.ToInt64(value.Value)));
+				this.m_binds.Add(TypeConverterV2.ConvertLongtoBytes(Convert.ToInt64(value.Value)));
 			}else if(value.OscarDbType == OscarDbType.Decimal || value.OscarDbType == OscarDbType.Double || value.OscarDbType == OscarDbType.HPFloat || value.OscarDbType == OscarDbType.LPFloat)
 			{
 				this.m_bindTypes.Add((int)OscarType.Integer);
-				this.m_binds.Add(isNull ? null : TypeConverterV2.ConvertDoubletoBytes(Convert.ToDouble(value.Value)));
+				this.m_binds.Add(TypeConverterV2.ConvertDoubletoBytes(Convert.ToDouble(value.Value)));
 			}else if(value.OscarDbType == OscarDbType.Text || value.OscarDbType == OscarDbType.VarChar)
 			{
 				// String encoding needs the connector's encodings, so the command and its
@@ -184,11 +182,11 @@ namespace System.Data.OscarClient
 			}else if(value.OscarDbType == OscarDbType.Date)
 			{
 				this.m_bindTypes.Add((int)OscarType.Date);
-				this.m_binds.Add(isNull ? null : TypeConverterV2.convertDateToBytes((DateTime)value.Value));
+				this.m_binds.Add(TypeConverterV2.convertDateToBytes((DateTime)value.Value));
 			}else if(value.OscarDbType == OscarDbType.Time)
 			{
 				this.m_bindTypes.Add((int)OscarType.Time);
-				this.m_binds.Add(isNull ? null : TypeConverterV2.ConvertTimeToBytes((OscarTime)value.Value));
+				this.m_binds.Add(TypeConverterV2.ConvertTimeToBytes((OscarTime)value.Value));
 			}else if(value.OscarDbType == OscarDbType.TimeTZ)
 			{
 				this.m_bindTypes.Add((int)OscarType.TimeTZ);
@@ -198,7 +196,7 @@ namespace System.Data.OscarClient
 			}else if(value.OscarDbType == OscarDbType.TimeStamp)
 			{
 				this.m_bindTypes.Add((int)OscarType.TimeStamp);
-				this.m_binds.Add(isNull ? null : TypeConverterV2.convertTimestampToBytes(value.Value is DateTime dateTime ? dateTime : (OscarTimeStamp)value.Value));
+				this.m_binds.Add(TypeConverterV2.convertTimestampToBytes(value.Value is DateTime dateTime ? dateTime : (OscarTimeStamp)value.Value));
 			}
 			else if(value.OscarDbType == OscarDbType.TimestampTZ)
 			{
@@ -218,7 +216,7 @@ namespace System.Data.OscarClient
 			else if(value.OscarDbType == OscarDbType.Boolean)
 			{
 				this.m_bindTypes.Add((int)OscarType.Boolean);
-				this.m_binds.Add(isNull ? null : TypeConverterV2.ConvertBoolToBytes((bool)value.Value));
+				this.m_binds.Add(TypeConverterV2.ConvertBoolToBytes((bool)value.Value));
 			}
 		}
 

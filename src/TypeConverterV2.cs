@@ -238,7 +238,8 @@ namespace System.Data.OscarClient
             // written, scaled to a whole number. For example, 0.25 gives a remainderLen of 2 and a
             // value of 25.
             double bigVal = Math.Pow(10, Convert.ToDouble(remainderLen));
-            double remainderRemoveTail = (doubleVal % 1E6 * bigVal) % bigVal;
+            // Rounded, since the scaled fraction of a value such as 0.29 lands just below 29.
+            double remainderRemoveTail = Math.Round((doubleVal % 1E6 * bigVal) % bigVal);
             int longvalLen = GetByteLength(longval);
 
             // From here on, remainderLen counts base-100 fraction bytes instead of decimal digits.

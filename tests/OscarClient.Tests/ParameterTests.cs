@@ -29,7 +29,7 @@ namespace OscarClient.Tests
 			{
 				insert.Parameters.Add(new OscarParameter("id", 1));
 				insert.Parameters.Add(new OscarParameter("@name", "it's"));
-				insert.Parameters.Add(new OscarParameter("price", 2.5));
+				insert.Parameters.Add(new OscarParameter("price", 0.29));
 				insert.Parameters.Add(new OscarParameter("made", new DateTime(2024, 5, 6, 7, 8, 9)));
 				insert.Parameters.Add(new OscarParameter("ok", true));
 				Assert.Equal(1, insert.ExecuteNonQuery());
@@ -46,7 +46,7 @@ namespace OscarClient.Tests
 			using var reader = select.ExecuteReader();
 			Assert.True(reader.Read());
 			Assert.Equal("it's", reader.GetString(0));
-			Assert.Equal(2.5, reader.GetDouble(1));
+			Assert.Equal(0.29, reader.GetDouble(1));
 			Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), reader.GetDateTime(2));
 			Assert.True(reader.GetBoolean(3));
 			Assert.False(reader.Read());

@@ -47,7 +47,7 @@ namespace OscarClient.Tests
 			using var connection = Open();
 			Execute(connection, "CREATE TABLE q_types (i INTEGER, si SMALLINT, bi BIGINT, ti TINYINT, n NUMERIC(10,2), r REAL, d DOUBLE, c CHAR(3), vc VARCHAR(10), t TEXT, b BOOLEAN, dt DATE, tm TIME, ts TIMESTAMP, tstz TIMESTAMPTZ, ttz TIMETZ, iv INTERVAL, ba BYTEA, bt BIT(4), nul INTEGER)");
 			Assert.Equal(1, Execute(connection, "INSERT INTO q_types (i) VALUES (NULL)"));
-			Assert.Equal(1, Execute(connection, "INSERT INTO q_types VALUES (42, 7, 9000000000, 5, 12.34, 1.5, 2.25, 'abc', 'hello', 'long text', TRUE, '2024-02-29', '13:45:30', '2024-02-29 13:45:30.123456', '2024-02-29 13:45:30+08:00', '13:45:30+08:00', '3 days 04:05:06', x'0102ff', '1010', NULL)"));
+			Assert.Equal(1, Execute(connection, "INSERT INTO q_types VALUES (42, 7, 9000000000, 5, 12.34, 1.5, -2.25, 'abc', 'hello', 'long text', TRUE, '2024-02-29', '13:45:30', '2024-02-29 13:45:30.123456', '2024-02-29 13:45:30+08:00', '13:45:30+08:00', '3 days 04:05:06', x'0102ff', '1010', NULL)"));
 			using var command = new OscarCommand("SELECT * FROM q_types ORDER BY i", connection);
 			using OscarDataReader reader = command.ExecuteReader();
 			Assert.True(reader.HasRows);
@@ -63,7 +63,7 @@ namespace OscarClient.Tests
 			Assert.Equal(5, reader.GetValue(3));
 			Assert.Equal(12.34m, reader.GetDecimal(4));
 			Assert.Equal(1.5f, reader.GetFloat(5));
-			Assert.Equal(2.25, reader.GetDouble(6));
+			Assert.Equal(-2.25, reader.GetDouble(6));
 			Assert.Equal("abc", reader.GetString(7));
 			Assert.Equal("hello", reader.GetString(8));
 			Assert.Equal("long text", reader.GetString(9));
