@@ -283,8 +283,8 @@ namespace System.Data.OscarClient
 					// started them.
 					if (_connector == null)
 						connector.Mediator.CommandTimeout = CommandTimeout;
-					if (connector.WaitSyncRead && _connection != null)
-						SyncLsn.SetQueryLsn(_connection);
+					if (connector.WaitSyncRead && connector.OuterConnection != null)
+						SyncLsn.SetQueryLsn(connector.OuterConnection);
 					var reader = new CachingDataReader(this, behavior, connector.QueryEnumV2(commandText, binds, bindTypes, fetchSize, queryId, arrayBindCount));
 					// A prepared statement that returned no rows is kept too, so the next run
 					// names its plan.

@@ -2,8 +2,12 @@ using System;
 using System.Data.OscarClient;
 
 // A short tour of the provider: connect, create a table, insert with parameters, read back.
-// Usage: dotnet run --project examples/QuickStart -- "Host=127.0.0.1;Port=2003;User Id=sysdba;Password=szoscar55"
-string connectionString = args.Length > 0 ? args[0] : "Host=127.0.0.1;Port=2003;Database=OSRDB;User Id=sysdba;Password=szoscar55";
+// Usage: dotnet run --project examples/QuickStart -- [host] [port] [user] [password]
+string host = args.Length > 0 ? args[0] : "127.0.0.1";
+string port = args.Length > 1 ? args[1] : "2003";
+string user = args.Length > 2 ? args[2] : "sysdba";
+string password = args.Length > 3 ? args[3] : "szoscar55";
+string connectionString = $"Host={host};Port={port};Database=OSRDB;User Id={user};Password={password}";
 
 using var connection = new OscarConnection(connectionString);
 connection.Open();

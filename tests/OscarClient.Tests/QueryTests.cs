@@ -109,9 +109,10 @@ namespace OscarClient.Tests
 		}
 
 		[Fact]
-		public void ClientEncodingGbkRoundTripsChinese()
+		public void ClientEncodingGbkRoundTripsChineseWithReadAfterWrite()
 		{
-			using var connection = Open("Encoding=GBK");
+			using var connection = Open("Encoding=GBK;WaitSyncRead=true");
+			Assert.Equal(936, connection.GetFrontendEncoding().CodePage);
 			Execute(connection, "CREATE TABLE q_gbk (t VARCHAR(10))");
 			Execute(connection, "INSERT INTO q_gbk VALUES ('中文')");
 			Assert.Equal("中文", new OscarCommand("SELECT t FROM q_gbk", connection).ExecuteScalar());
