@@ -75,7 +75,11 @@ namespace OscarClient.Tests
 			var timetz = (DateTimeOffset)reader.GetValue(15);
 			Assert.Equal(new TimeSpan(13, 45, 30), timetz.TimeOfDay);
 			Assert.Equal(TimeSpan.FromHours(8), timetz.Offset);
-			Assert.Equal(new TimeSpan(3, 4, 5, 6), new TimeSpan(((OscarInterval)reader.GetValue(16)).TotalTicks));
+			Assert.IsType<OscarInterval>(reader.GetValue(16));
+			Assert.Equal(new TimeSpan(3, 4, 5, 6), reader.GetTimeSpan("IV"));
+			Assert.Equal(new DateTimeOffset(2024, 2, 29, 13, 45, 30, TimeSpan.FromHours(8)), reader.GetDateTimeOffset("TSTZ"));
+			Assert.Equal("hello", reader.GetString("VC"));
+			Assert.Equal(12.34m, reader.GetDecimal("N"));
 			Assert.Equal(new byte[] { 1, 2, 255 }, (byte[])reader.GetValue(17));
 			Assert.True(reader.GetBoolean(18) || reader.GetString(18) == "1010");
 			Assert.True(reader.IsDBNull(19));
