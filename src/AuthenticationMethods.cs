@@ -13,18 +13,8 @@ namespace System.Data.OscarClient
         CLEARTEXT = 1,
 
         /// <summary>
-        /// MD5 hashed password.
-        /// </summary>
-        MD5 = 2,
-
-        /// <summary>
-        /// SM3 hashed password.
-        /// </summary>
-        SM3 = 4,
-
-        /// <summary>
         /// Every method above; the default.
         /// </summary>
-        ALLS = CLEARTEXT | MD5 | SM3
+        ALLS = CLEARTEXT
     }
 }

@@ -3,13 +3,11 @@ namespace System.Data.OscarClient
     internal static class AuthenticationMethodsExtensions
     {
         /// <summary>
-        /// Turns the <c>AuthenticationMethod</c> connection string value into the methods it
-        /// allows. Bits of no known method are dropped; a value that allows none means all.
+        /// The <c>AuthenticationMethod</c> connection string value is a set of method bits.
         /// </summary>
         internal static AuthenticationMethods ParseToAuthenticationMethods(this int value)
         {
-            AuthenticationMethods methods = (AuthenticationMethods)value & AuthenticationMethods.ALLS;
-            return methods == 0 ? AuthenticationMethods.ALLS : methods;
+            return (AuthenticationMethods)value;
         }
     }
 }

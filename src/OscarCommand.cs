@@ -391,6 +391,10 @@ namespace System.Data.OscarClient
 			return CreateParameter();
 		}
 
+		/// <summary>
+		/// Nothing to do ahead: a statement with parameters is prepared on the server by its first
+		/// run, and later runs name the plan.
+		/// </summary>
 		public override void Prepare()
 		{
 		}

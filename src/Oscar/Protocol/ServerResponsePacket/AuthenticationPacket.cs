@@ -4,7 +4,8 @@ namespace System.Data.OscarClient.Oscar.Protocol.ServerResponsePacket
 {
 	/// <summary>
 	/// The server's authentication request: an Int32 code. Code 0 means the login is accepted,
-	/// code 3 asks for the clear-text password.
+	/// code 3 asks for the clear-text password, which is sent only when the AuthenticationMethod
+	/// setting allows it.
 	/// </summary>
 	internal class AuthenticationPacket : BasePacket
 	{
@@ -29,7 +30,7 @@ namespace System.Data.OscarClient.Oscar.Protocol.ServerResponsePacket
 			{
 				case AuthenticationOk:
 					break;
-				case AuthenticationClearTextPassword:
+				case AuthenticationClearTextPassword when (_innerConnector.AuthenticationMethods & AuthenticationMethods.CLEARTEXT) != 0:
 					_innerConnector.Authenticate(_innerConnector.Password);
 					break;
 				default:
