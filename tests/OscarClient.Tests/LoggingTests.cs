@@ -20,13 +20,21 @@ namespace OscarClient.Tests
 
 		/// <summary>
 		/// The first connection of a process configures the log, so the library is loaded afresh
-		/// in its own load context, where its statics start over.
+		/// in its own load context, where its statics start over. Runs one statement with the
+		/// given settings and returns the empty folder the log was pointed at.
 		/// </summary>
-		private static DbConnection FreshConnection(string connectionString)
+		private string LogOneStatement(string settings, string sql)
 		{
+			string directory = Path.Combine(Path.GetTempPath(), "oscar-log-" + Guid.NewGuid());
 			var context = new AssemblyLoadContext("log-" + Guid.NewGuid(), isCollectible: false);
 			var assembly = context.LoadFromAssemblyPath(typeof(OscarConnection).Assembly.Location);
-			return (DbConnection)Activator.CreateInstance(assembly.GetType("System.Data.OscarClient.OscarConnection"), connectionString);
+			string connectionString = _fixture.ConnectionString($"Pooling=false;LogLevel=6;LogDirectoryPath={directory};{settings}");
+			using var connection = (DbConnection)Activator.CreateInstance(assembly.GetType("System.Data.OscarClient.OscarConnection"), connectionString);
+			connection.Open();
+			using DbCommand command = connection.CreateCommand();
+			command.CommandText = sql;
+			command.ExecuteScalar();
+			return directory;
 		}
 
 		private static string[] WaitForLines(string directory, Func<string[], bool> done)
@@ -49,14 +57,7 @@ namespace OscarClient.Tests
 		[Fact]
 		public void DebugLevelWritesNumberedFilesWithTheStatements()
 		{
-			string directory = Path.Combine(Path.GetTempPath(), "oscar-log-" + Guid.NewGuid());
-			using (DbConnection connection = FreshConnection(_fixture.ConnectionString($"Pooling=false;LogLevel=6;LogDirectoryPath={directory};LogFileMaxSize=50")))
-			{
-				connection.Open();
-				using DbCommand command = connection.CreateCommand();
-				command.CommandText = "SELECT 'logged statement'";
-				command.ExecuteScalar();
-			}
+			string directory = LogOneStatement("LogFileMaxSize=50", "SELECT 'logged statement'");
 			string[] lines = WaitForLines(directory, l => l.Any(x => x.Contains("logged statement")));
 			string[] files = Directory.GetFiles(directory).Select(Path.GetFileName).OrderBy(f => f).ToArray();
 			Assert.True(files.Length >= 2, string.Join(",", files));
@@ -69,14 +70,7 @@ namespace OscarClient.Tests
 		[Fact]
 		public void DiagnosisMarksReachTheLog()
 		{
-			string directory = Path.Combine(Path.GetTempPath(), "oscar-log-" + Guid.NewGuid());
-			using (DbConnection connection = FreshConnection(_fixture.ConnectionString($"Pooling=false;LogLevel=6;DiagnosisEnabled=true;LogDirectoryPath={directory}")))
-			{
-				connection.Open();
-				using DbCommand command = connection.CreateCommand();
-				command.CommandText = "SELECT 1";
-				command.ExecuteScalar();
-			}
+			string directory = LogOneStatement("DiagnosisEnabled=true", "SELECT 1");
 			string[] lines = WaitForLines(directory, l => l.Any(x => x.Contains("[Diagnosis]")));
 			Assert.Contains(lines, l => l.Contains("[Diagnosis]") && l.Contains("ProcessBackendResponses"));
 		}
